@@ -20,7 +20,7 @@ namespace InstallSuccess
 
         {
 
-            string url = "https://tracking.example/api/user/tracking";
+            string url = Environment.GetEnvironmentVariable("WELMETIX_TRACKING_URL") ?? "https://tracking.example/api/user/tracking";
 
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
 

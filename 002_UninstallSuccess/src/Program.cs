@@ -12,7 +12,7 @@ namespace UninstallSuccess
     {
         public static async Task Main(string[] args)
         {
-            string url = "https://sop-plugin.welmetix.example/api/user/tracking";
+            string url = Environment.GetEnvironmentVariable("WELMETIX_TRACKING_URL") ?? "https://sop-plugin.welmetix.example/api/user/tracking";
             // The client is disposed when this block ends, after both awaited calls complete.
             using (HttpClient client = new HttpClient())
             {
