@@ -90,7 +90,7 @@ namespace WebView2Checker
                                 await webview.EnsureCoreWebView2Async(env);
                                 // Reading a setting forces a real call into the started runtime.
                                 // The value itself is not used.
-                                var ua = webview.CoreWebView2.Settings.UserAgent;
+                                _ = webview.CoreWebView2.Settings.UserAgent;
 
                                 result = new WebView2DetectResult
                                 {
@@ -103,14 +103,13 @@ namespace WebView2Checker
                             }
                             catch (Exception ex)
                             {
-                                int hr = Marshal.GetHRForException(ex);
                                 result = new WebView2DetectResult
                                 {
                                     Success = false,
                                     Version = version,
                                     ErrorMessage = "EnsureCoreWebView2Async 失败: " + ex.Message,
                                     Exception = ex,
-                                    HResult = hr
+                                    HResult = Marshal.GetHRForException(ex)
                                 };
                             }
                             finally
@@ -130,14 +129,13 @@ namespace WebView2Checker
                 }
                 catch (Exception exOuter)
                 {
-                    int hr2 = Marshal.GetHRForException(exOuter);
                     result = new WebView2DetectResult
                     {
                         Success = false,
                         Version = version,
                         ErrorMessage = "消息泵/检测线程异常: " + exOuter.Message,
                         Exception = exOuter,
-                        HResult = hr2
+                        HResult = Marshal.GetHRForException(exOuter)
                     };
                 }
                 finally
